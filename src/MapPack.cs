@@ -138,8 +138,8 @@ namespace ElteVel
             foreach (string f in Directory.GetFiles(root, "*", SearchOption.AllDirectories))
             {
                 // TrimStart drops the separator whether or not root ends with one.
-                string rel = f.Substring(root.Length).TrimStart('\\');
-                string[] parts = rel.Split('\\');
+                string rel = f.Substring(root.Length).TrimStart(Path.DirectorySeparatorChar);
+                string[] parts = rel.Split(Path.DirectorySeparatorChar);
 
                 // skip cache and caches folders wherever they appear
                 if (parts.Any(delegate (string p) { return p.StartsWith("cache", StringComparison.OrdinalIgnoreCase); }))
@@ -266,7 +266,7 @@ namespace ElteVel
 
                 // The trailing separator keeps a sibling folder whose name merely begins with the
                 // same text from passing the test below.
-                string root = Util.Full(dest) + @"\";
+                string root = Util.Full(dest) + Path.DirectorySeparatorChar;
                 foreach (ZipArchiveEntry e in z.Entries)
                 {
                     if (e.FullName == "manifest.json" || e.FullName.EndsWith("/")) continue;

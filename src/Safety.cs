@@ -16,6 +16,8 @@ namespace ElteVel
         public static List<string> ProtectedFolders()
         {
             List<string> keep = new List<string>();
+            keep.Add(MapPack.PacksRoot);
+            keep.Add(Restore.BackupsRoot);
             return keep;
         }
 

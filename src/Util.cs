@@ -53,18 +53,18 @@ namespace ElteVel
         }
 
         /// <summary>
-        /// Full path without a trailing backslash, so "C:\" becomes "C:". A path that cannot be
+        /// Full path without a trailing separator, so "C:\" becomes "C:". A path that cannot be
         /// resolved comes back unchanged instead of throwing.
         /// </summary>
-        public static string Full(string p) { try { return Path.GetFullPath(p).TrimEnd('\\'); } catch { return p; } }
+        public static string Full(string p) { try { return Path.GetFullPath(p).TrimEnd(Path.DirectorySeparatorChar); } catch { return p; } }
 
         public static bool SamePath(string a, string b) { return string.Equals(Full(a), Full(b), StringComparison.OrdinalIgnoreCase); }
 
         public static bool IsInside(string path, string folder)
         {
-            // A trailing backslash goes on both sides so a sibling sharing a prefix, such as
+            // A trailing separator goes on both sides so a sibling sharing a prefix, such as
             // C:\Game2 against C:\Game, is not counted as inside.
-            string a = Full(path) + "\\", f = Full(folder) + "\\";
+            string a = Full(path) + Path.DirectorySeparatorChar, f = Full(folder) + Path.DirectorySeparatorChar;
             return a.StartsWith(f, StringComparison.OrdinalIgnoreCase);
         }
 
