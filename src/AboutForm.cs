@@ -42,6 +42,8 @@ namespace ElteVel
 
             PictureBox emblem = new PictureBox();
             emblem.Image = Brand.Picture("emblem_256.png");
+            // A form does not dispose its icon or a picture box's image, so they go with the form.
+            Disposed += delegate { if (emblem.Image != null) emblem.Image.Dispose(); if (ic != null) ic.Dispose(); };
             emblem.SizeMode = PictureBoxSizeMode.Zoom;
             emblem.Size = new Size(Theme.Px(176), Theme.Px(176));
             emblem.Margin = new Padding(0, 0, 0, Theme.Px(10));

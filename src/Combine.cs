@@ -96,9 +96,9 @@ namespace ElteVel
             if (!m.Success) return null;
             int major = int.Parse(m.Groups[1].Value);
             int minor = int.Parse(m.Groups[2].Value);
-            // Examples: "26.3" and "26.10" give 8.8, "26.2" gives 7.8, and "1.21.4" reads as 1.21
-            // and gives 7.8.
-            if (major >= 26) return minor >= 3 ? "8.8" : "7.8";   // 26.3 and every later build of 26.x carries the 8.8 format
+            // Examples: "26.3", "26.10" and "27.0" give 8.8, "26.2" gives 7.8, and "1.21.4" reads as
+            // 1.21 and gives 7.8.
+            if (major >= 26) return major > 26 || minor >= 3 ? "8.8" : "7.8";   // 26.3 and every later build carries the 8.8 format
             return "7.8";   // everything before 26.3
         }
 

@@ -111,7 +111,7 @@ public static class Grouper {
   public static bool IsIp(string s) {
     IPAddress a;
     string host = s.Split(':')[0];
-    return IPAddress.TryParse(host, out a) || host.Contains(":");
+    return IPAddress.TryParse(host, out a) || s.Count(c => c == ':') > 1;
   }
 
   // The whole decision in one place.

@@ -54,7 +54,7 @@ namespace ElteVel
             buttons.Controls.Add(undo);
             buttons.Controls.Add(Theme.BigButton("Save a Map Pack…", delegate { Try(SavePack); }, false));
             buttons.Controls.Add(Theme.BigButton("Open a Map Pack…", delegate { Try(OpenPack); }, false));
-            buttons.Controls.Add(Theme.BigButton("About", delegate { new AboutForm().ShowDialog(this); }, false));
+            buttons.Controls.Add(Theme.BigButton("About", delegate { using (AboutForm a = new AboutForm()) a.ShowDialog(this); }, false));
 
             FlowLayoutPanel row = new FlowLayoutPanel { AutoSize = true, WrapContents = false, BackColor = Theme.Void };
             row.Controls.Add(Theme.Text("Put maps into:", Theme.Body(11f), Theme.Ash));
@@ -113,7 +113,7 @@ namespace ElteVel
             {
                 MessageBox.Show(this, e.Message, "ElteVel");
             }
-            finally { status.Text = ""; }
+            finally { status.Text = ""; UpdateUndo(); }
         }
 
         void Progress(string text)

@@ -194,7 +194,7 @@ namespace ElteVel
                 case 2: i += 2; break;
                 case 3: case 5: i += 4; break;
                 case 4: case 6: i += 8; break;
-                case 7: { int n = Int(d, i); i += 4 + n; break; }
+                case 7: { int n = Int(d, i); if (n < 0 || n > d.Length) throw new RegionFormatException("bad length at " + i); i += 4 + n; break; }
                 case 8: { int n = (d[i] << 8) | d[i + 1]; i += 2 + n; break; }
                 case 9:
                 {
@@ -211,8 +211,8 @@ namespace ElteVel
                         SkipPayload(d, ref i, kt, depth + 1);
                     }
                     break;
-                case 11: { int n = Int(d, i); i += 4 + 4 * n; break; }
-                case 12: { int n = Int(d, i); i += 4 + 8 * n; break; }
+                case 11: { int n = Int(d, i); if (n < 0 || n > d.Length) throw new RegionFormatException("bad length at " + i); i += 4 + 4 * n; break; }
+                case 12: { int n = Int(d, i); if (n < 0 || n > d.Length) throw new RegionFormatException("bad length at " + i); i += 4 + 8 * n; break; }
                 default: throw new RegionFormatException("unknown block description tag " + t);
             }
         }

@@ -110,9 +110,9 @@ namespace ElteVel
             // These records list the xaero folders this install creates, so Undo can remove them
             // again once they are empty.
             var newDirs = new[] { "xaero", @"xaero\world-map", @"xaero\minimap" }.Where(x => !Directory.Exists(Path.Combine(gameDir, x))).Cast<object>().ToList();
-            var manifest = new Dictionary<string, object> { { "tool", "ElteVel 1.0.0" }, { "stamp", stamp }, { "gameDir", gameDir }, { "address", address }, { "folders", folderInfos }, { "newDirs", newDirs }, { "state", "backup made" } };
-            // The manifest is written as "backup made" before any delete. Only manifests marked
-            // "installed" are offered for Undo.
+            var manifest = new Dictionary<string, object> { { "tool", "ElteVel 1.0.0" }, { "stamp", stamp }, { "gameDir", gameDir }, { "address", address }, { "folders", folderInfos }, { "newDirs", newDirs }, { "state", "installed" } };
+            // The manifest is written as "installed" before any delete, so Undo can put the old
+            // map back even when a later step fails. Only manifests marked "installed" are offered.
             File.WriteAllText(Path.Combine(bak, "manifest.json"), Util.Json().Serialize(manifest));
 
             if (progress != null) progress("Putting the combined map in...");
@@ -177,8 +177,8 @@ namespace ElteVel
         public static string LastBackup(string gameDir)
         {
             if (!Directory.Exists(BackupsRoot)) return null;
-            // Newest first by folder name. Only an "installed" state counts, so undone or
-            // unfinished backups are skipped.
+            // Newest first by folder name. Only an "installed" state counts, so undone backups
+            // are skipped.
             foreach (string d in Directory.GetDirectories(BackupsRoot).OrderByDescending(x => x))
             {
                 var m = Util.ReadJson(Path.Combine(d, "manifest.json"));

@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Management;
+using System.Text.RegularExpressions;
 
 namespace ElteVel
 {
@@ -39,8 +40,9 @@ namespace ElteVel
                     foreach (ManagementObject o in q.Get())
                     {
                         string cmd = o["CommandLine"] as string ?? "";
-                        // This is a plain case-insensitive substring match on the command line.
-                        if (cmd.IndexOf("--gameDir", StringComparison.OrdinalIgnoreCase) >= 0 && cmd.IndexOf(target, StringComparison.OrdinalIgnoreCase) >= 0)
+                        // The path must end at a quote, a space, a backslash or the end of the
+                        // command line, so a sibling folder whose name starts the same is not taken.
+                        if (cmd.IndexOf("--gameDir", StringComparison.OrdinalIgnoreCase) >= 0 && Regex.IsMatch(cmd, Regex.Escape(target) + @"(?=[""\s\\]|$)", RegexOptions.IgnoreCase))
                             return "Minecraft is running from this game copy. Close Minecraft first.";
                         if (cmd.IndexOf(target + "\\", StringComparison.OrdinalIgnoreCase) >= 0 || cmd.EndsWith(target, StringComparison.OrdinalIgnoreCase))
                             return "A Java program is using this game copy (probably Minecraft). Close it first.";

@@ -110,6 +110,7 @@ namespace ElteVel.Tests
                 Assert.Equal(new[] { 0, 0x11 }, Region.Load(caves).Tiles.Keys);
                 Assert.Equal("8.8", MapScan.RegionVersion(area));
                 Assert.Equal("8.8", MapScan.RegionVersion(caves));
+                Assert.Equal("8.8", Combine.FormatFor("27.0"));
                 Assert.Equal(new[] { 4, 3, 1 }, new[] { rep.WaypointsBefore, rep.WaypointsAfter, rep.WaypointDuplicates });
                 string[] kept = File.ReadAllLines(Path.Combine(outFolder, "minimap", "dim%0", "mw$default_1.txt")).Where(l => l.StartsWith("waypoint:")).ToArray();
                 Assert.Equal(new[] { "Farm", "Home", "Mine" }, kept.Select(l => l.Split(':')[1]).OrderBy(n => n));
@@ -144,6 +145,15 @@ namespace ElteVel.Tests
                 Assert.StartsWith("Undone", said);
                 Assert.Equal(before, Snapshot(target));
                 Assert.DoesNotContain(Restore.UndoableGameDirs(), d => Util.SamePath(d, target));
+
+                // A file where the minimap folder goes stops the install after the world map was
+                // replaced; Undo still gives the copy back.
+                target = pieces[1].Owner.GameDir;
+                File.WriteAllText(Path.Combine(target, "xaero", "minimap", "Multiplayer_play.example.net"), "");
+                before = Snapshot(target);
+                Assert.ThrowsAny<IOException>(() => Restore.Run(staging, target, address, null));
+                Restore.Undo(target);
+                Assert.Equal(before, Snapshot(target));
             }
         }
 
