@@ -111,9 +111,12 @@ namespace ElteVel
             try { job(); }
             catch (Exception e) when (e is InvalidOperationException || e is InvalidDataException || e is IOException || e is UnauthorizedAccessException)
             {
+                // A failed install can leave a backup to undo. Jobs that succeed refresh it in
+                // FindMaps.
+                UpdateUndo();
                 MessageBox.Show(this, e.Message, "ElteVel");
             }
-            finally { status.Text = ""; UpdateUndo(); }
+            finally { status.Text = ""; }
         }
 
         void Progress(string text)

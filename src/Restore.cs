@@ -141,7 +141,6 @@ namespace ElteVel
             // staging.
             foreach (var kv in want) if (kv.Key.EndsWith(".zip") && (!after.ContainsKey(kv.Key) || (string)after[kv.Key] != (string)kv.Value)) throw new InvalidOperationException("A map file did not copy correctly (" + kv.Key + "). Use Undo to put things back.");
             manifest["installed"] = new Dictionary<string, object> { { wmR, after }, { miR, HashTree(miT) } };
-            manifest["state"] = "installed";
             File.WriteAllText(Path.Combine(bak, "manifest.json"), Util.Json().Serialize(manifest));
 
             r.BackupFolder = bak; r.FilesInstalled = after.Count;
