@@ -75,13 +75,13 @@ namespace ElteVel
             for (int i = 0; i < 256; i++)
             {
                 Pixel p = x.Pixels[i], q = y.Pixels[i];
-                if (p.P != q.P || p.State != q.State || p.Extra != q.Extra || p.Biome != q.Biome)
+                if (p.Flags != q.Flags || p.State != q.State || p.Extra != q.Extra || p.Biome != q.Biome)
                     return false;
                 int np = p.Overlays == null ? 0 : p.Overlays.Length;
                 int nq = q.Overlays == null ? 0 : q.Overlays.Length;
                 if (np != nq) return false;
                 for (int k = 0; k < np; k++)
-                    if (p.Overlays[k].O != q.Overlays[k].O || p.Overlays[k].State != q.Overlays[k].State)
+                    if (p.Overlays[k].Flags != q.Overlays[k].Flags || p.Overlays[k].State != q.Overlays[k].State)
                         return false;
                 // counters are allowed to differ
             }

@@ -15,18 +15,18 @@ namespace ElteVel
     //  A decoded map region: up to 8 * 8 tiles, each holding 16 chunks,
     //  each chunk 16 * 16 pixels. Formats 7.8 and 8.8 only.
     // ------------------------------------------------------------------
-    public sealed class Overlay    { public uint O; public string State; }
+    public sealed class Overlay    { public uint Flags; public string State; }
     public sealed class Pixel
     {
         /// <summary>
-        /// Example: P = 0x00040000 gives Height 64.
+        /// Example: Flags = 0x00040000 gives Height 64.
         /// </summary>
-        public uint P;                   // flags; height in bits 12-19
+        public uint Flags;               // height in bits 12-19
         public string State;
         public Overlay[] Overlays;
         public string Biome;
         public int Extra = -1;
-        public int Height { get { return (int)((P >> 12) & 0xFF); } }
+        public int Height { get { return (int)((Flags >> 12) & 0xFF); } }
     }
     public sealed class Chunk
     {
@@ -107,7 +107,7 @@ namespace ElteVel
                         // Bits 21 and 22 are cleared because they only mark the first use of a
                         // block description or biome in the file; ToBytes sets them again from its
                         // own write order.
-                        var px = new Pixel { P = flags & 0xFF9FFFFF };
+                        var px = new Pixel { Flags = flags & 0xFF9FFFFF };
                         if ((flags & 1) != 0)
                         {
                             // Bit 0 means the pixel has a block description. Bit 21 means the full
@@ -127,7 +127,7 @@ namespace ElteVel
                                 uint f2 = (uint)Int(d, i); i += 4;
                                 // Clearing 0x400 drops the overlay's "new description" flag, which
                                 // ToBytes recomputes.
-                                var ov = new Overlay { O = f2 & 0xFFFFFBFF };
+                                var ov = new Overlay { Flags = f2 & 0xFFFFFBFF };
                                 if ((f2 & 1) != 0)
                                 {
                                     if ((f2 & 0x400) != 0) { ov.State = r.ReadNbt(d, ref i); stateList.Add(ov.State); }
@@ -238,7 +238,7 @@ namespace ElteVel
                     if (c == null) { W32(m, -1); continue; }
                     foreach (Pixel px in c.Pixels)
                     {
-                        uint flags = px.P;
+                        uint flags = px.Flags;
                         bool newState = px.State != null && !states.ContainsKey(px.State);
                         // Biome must not be null, because Dictionary.ContainsKey throws on a null
                         // key. Parsed pixels always have one.
@@ -248,20 +248,20 @@ namespace ElteVel
                         W32(m, (int)flags);
                         // The next index equals the current count, matching the order in which the
                         // parser appends to its list.
-                        if ((px.P & 1) != 0) { if (newState) { byte[] b = StateNbt[px.State]; m.Write(b, 0, b.Length); states[px.State] = states.Count; } else W32(m, states[px.State]); }
-                        if ((px.P & 0x1000000) != 0) m.WriteByte((byte)px.Extra);
-                        if ((px.P & 2) != 0)
+                        if ((px.Flags & 1) != 0) { if (newState) { byte[] b = StateNbt[px.State]; m.Write(b, 0, b.Length); states[px.State] = states.Count; } else W32(m, states[px.State]); }
+                        if ((px.Flags & 0x1000000) != 0) m.WriteByte((byte)px.Extra);
+                        if ((px.Flags & 2) != 0)
                         {
                             // The count is written as one byte, which the parser reads back as
                             // 0-255.
                             m.WriteByte((byte)px.Overlays.Length);
                             foreach (Overlay ov in px.Overlays)
                             {
-                                uint f = ov.O;
+                                uint f = ov.Flags;
                                 bool ns = ov.State != null && !states.ContainsKey(ov.State);
                                 if (ns) f |= 0x400;
                                 W32(m, (int)f);
-                                if ((ov.O & 1) != 0) { if (ns) { byte[] b = StateNbt[ov.State]; m.Write(b, 0, b.Length); states[ov.State] = states.Count; } else W32(m, states[ov.State]); }
+                                if ((ov.Flags & 1) != 0) { if (ns) { byte[] b = StateNbt[ov.State]; m.Write(b, 0, b.Length); states[ov.State] = states.Count; } else W32(m, states[ov.State]); }
                             }
                         }
                         if (newBiome) { byte[] b = Encoding.UTF8.GetBytes(px.Biome); W16(m, b.Length); m.Write(b, 0, b.Length); biomes[px.Biome] = biomes.Count; }

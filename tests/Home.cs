@@ -71,7 +71,7 @@ namespace ElteVel.Tests
                 {
                     row[c] = new Chunk();
                     for (int i = 0; i < 256; i++)
-                        row[c].Pixels[i] = new Pixel { P = 0x100000u | (uint)(60 + (i + t) % 8) << 12, Biome = i % 3 == 0 ? "minecraft:forest" : "minecraft:plains" };
+                        row[c].Pixels[i] = new Pixel { Flags = 0x100000u | (uint)(60 + (i + t) % 8) << 12, Biome = i % 3 == 0 ? "minecraft:forest" : "minecraft:plains" };
                 }
                 r.Tiles[t] = row;
             }
