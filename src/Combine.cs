@@ -288,27 +288,27 @@ namespace ElteVel
                 return n1;
             }
 
-            List<Region> ups = have.Select(Region.Load).ToList();
-            foreach (Region r in ups) rep.TilesBefore += r.ChunkCount;
+            List<Region> regions = have.Select(Region.Load).ToList();
+            foreach (Region r in regions) rep.TilesBefore += r.ChunkCount;
 
             // A combined area is written in ONE format; when any piece or the
             // target is 8.8, every piece is converted to 8.8.
-            string fmt = ups.Any(r => r.Version == "8.8") || targetFormat == "8.8" ? "8.8" : "7.8";
+            string fmt = regions.Any(r => r.Version == "8.8") || targetFormat == "8.8" ? "8.8" : "7.8";
             // Conversion changes the loaded pieces in place, so the proof below compares 8.8
             // chunks with an 8.8 file.
-            if (fmt == "8.8") foreach (Region r in ups) r.ConvertTo88();
+            if (fmt == "8.8") foreach (Region r in regions) r.ConvertTo88();
             // Minor is 8 for both formats.
             Region merged = new Region { Major = fmt == "8.8" ? 8 : 7, Minor = 8 };
             Dictionary<int, Region[]> source = new Dictionary<int, Region[]>();   // which piece each chunk came from
 
             // union of the tiles, precedence = newest first
-            foreach (Region r in ups)
+            foreach (Region r in regions)
                 foreach (var kv in r.StateNbt)
                     if (!merged.StateNbt.ContainsKey(kv.Key)) merged.StateNbt[kv.Key] = kv.Value;
 
             // have is sorted newest file first, so the first piece to fill a slot keeps it; later
             // pieces only fill slots that are still empty.
-            foreach (Region r in ups)
+            foreach (Region r in regions)
             {
                 foreach (var rec in r.Tiles)
                 {
@@ -336,7 +336,7 @@ namespace ElteVel
             try
             {
                 Region back = Region.Load(outFile);
-                foreach (Region src in ups)
+                foreach (Region src in regions)
                     foreach (var rec in src.Tiles)
                     {
                         Chunk[] row;

@@ -77,9 +77,9 @@ namespace ElteVel
                         // A short entry or one without the 0xFF marker counts as "old".
                         if (read < 5 || buf[0] != 0xFF) return "old";
                         // Big-endian: bytes FF 00 02 00 07 give "2.7".
-                        int one = (buf[1] << 8) | buf[2];
-                        int two = (buf[3] << 8) | buf[4];
-                        return one + "." + two;
+                        int major = (buf[1] << 8) | buf[2];
+                        int minor = (buf[3] << 8) | buf[4];
+                        return major + "." + minor;
                     }
                 }
             }
@@ -122,11 +122,11 @@ namespace ElteVel
                 m.Singleplayer = sp;
                 m.Layout = layout;
 
-                string mwPath = Path.Combine(wm, folder);
+                string wmPath = Path.Combine(wm, folder);
                 string mmPath = Path.Combine(mm, folder);
-                if (Directory.Exists(mwPath))
+                if (Directory.Exists(wmPath))
                 {
-                    m.WorldMapPath = mwPath;
+                    m.WorldMapPath = wmPath;
                     ScanWorldMap(m, readVersions);
                 }
                 if (Directory.Exists(mmPath))
@@ -204,8 +204,8 @@ namespace ElteVel
                     string nm = Path.GetFileName(mw);
                     // mw$default is always used; any other multi-world only when a MWName line
                     // names it.
-                    bool using_ = nm == "mw$default" || used.Contains(nm);
-                    MwEntry e = ScanMw(mw, nm, using_, readVersions);
+                    bool inUse = nm == "mw$default" || used.Contains(nm);
+                    MwEntry e = ScanMw(mw, nm, inUse, readVersions);
                     e.Display = nm == "mw$default" ? "Default" : nm;
                     d.Maps.Add(e);
                 }

@@ -52,7 +52,7 @@ namespace ElteVel
                     // empty list.
                     int et = d[i++]; int c = I32(d, i); i += 4;
                     var list = new List<object>();
-                    for (int k2 = 0; k2 < c; k2++) list.Add(Payload(d, ref i, et, depth + 1));
+                    for (int k = 0; k < c; k++) list.Add(Payload(d, ref i, et, depth + 1));
                     return list;
                 }
                 case 10:
