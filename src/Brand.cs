@@ -35,7 +35,7 @@ namespace ElteVel
         /// The subject is escaped so it stays a valid URI, e.g. "ElteVel 1.0.0" becomes
         /// "ElteVel%201.0.0".
         /// </summary>
-        public static string MailTo { get { return "mailto:author@mail.example?subject=" + Uri.EscapeDataString("ElteVel " + Words.Version); } }
+        public static string MailTo { get { return "mailto:" + Email + "?subject=" + Uri.EscapeDataString("ElteVel " + Words.Version); } }
 
         public static void Open(string target)
         {

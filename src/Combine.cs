@@ -44,8 +44,6 @@ namespace ElteVel
 
     public static class Combine
     {
-        static readonly Regex AreaName = new Regex(@"^(-?\d+)_(-?\d+)\.zip$", RegexOptions.IgnoreCase);
-
         // ---- the proof ---------------------------------------------------
         //
         // SAME compares

@@ -76,7 +76,7 @@ namespace ElteVel
             PackInfo info = new PackInfo();
             info.File = Path.GetFileName(file);
             info.Saved = DateTime.Now.ToString("s");
-            info.Tool = "ElteVel 1.0.0";
+            info.Tool = "ElteVel " + Words.Version;
 
             using (FileStream fs = new FileStream(temp, FileMode.CreateNew))
             using (ZipArchive z = new ZipArchive(fs, ZipArchiveMode.Create))

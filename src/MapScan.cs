@@ -216,7 +216,7 @@ namespace ElteVel
         private static MwEntry ScanMw(string path, string folder, bool used, bool readVersions)
         {
             MwEntry e = new MwEntry { Folder = folder, Path = path, UsedByXaero = used };
-            e.Display = folder == "" ? "" : folder;
+            e.Display = folder;
 
             foreach (string z in Util.Files(path, "*.zip"))
             {

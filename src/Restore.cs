@@ -110,7 +110,7 @@ namespace ElteVel
             // These records list the xaero folders this install creates, so Undo can remove them
             // again once they are empty.
             var newDirs = new[] { "xaero", @"xaero\world-map", @"xaero\minimap" }.Where(x => !Directory.Exists(Path.Combine(gameDir, x))).Cast<object>().ToList();
-            var manifest = new Dictionary<string, object> { { "tool", "ElteVel 1.0.0" }, { "stamp", stamp }, { "gameDir", gameDir }, { "address", address }, { "folders", folderInfos }, { "newDirs", newDirs }, { "state", "installed" } };
+            var manifest = new Dictionary<string, object> { { "tool", "ElteVel " + Words.Version }, { "stamp", stamp }, { "gameDir", gameDir }, { "address", address }, { "folders", folderInfos }, { "newDirs", newDirs }, { "state", "installed" } };
             // The manifest is written as "installed" before any delete, so Undo can put the old
             // map back even when a later step fails. Only manifests marked "installed" are offered.
             File.WriteAllText(Path.Combine(bak, "manifest.json"), Util.Json().Serialize(manifest));
