@@ -1,11 +1,6 @@
 using System;
-using System.Collections.Concurrent;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.IO.Compression;
 using System.Linq;
-using System.Management;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace ElteVel {

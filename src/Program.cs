@@ -1,9 +1,5 @@
 using System;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.IO.Compression;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
 
 namespace ElteVel
 {
