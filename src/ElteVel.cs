@@ -6,12 +6,12 @@ using System.Windows.Forms;
 namespace ElteVel {
 // Theme
 public static class Theme {
-    public const float S = 1f;
+    public const float Scale = 1f;
     /// <summary>
-    /// Scales a pixel value by S and rounds, e.g. with S = 1.25, 190 becomes 238; with S = 1 the
-    /// value is unchanged.
+    /// Scales a pixel value by Scale and rounds, e.g. with Scale = 1.25, 190 becomes 238; with
+    /// Scale = 1 the value is unchanged.
     /// </summary>
-    public static int Px(int v) { return (int)Math.Round(v * S); }
+    public static int Px(int v) { return (int)Math.Round(v * Scale); }
 
     public static readonly Color Void        = ColorTranslator.FromHtml("#070508");
     public static readonly Color Card        = ColorTranslator.FromHtml("#160c0e");
@@ -49,14 +49,14 @@ public static class Theme {
     /// <summary>
     /// Each call creates a new Font that the caller owns and must dispose.
     /// </summary>
-    public static Font Heading(float size) { return new Font(HeadingFamily, size * S, FontStyle.Bold); }
-    public static Font Body(float size)    { return new Font("Segoe UI", size * S, FontStyle.Regular); }
-    public static Font BodyBold(float size) { return new Font("Segoe UI", size * S, FontStyle.Bold); }
+    public static Font Heading(float size) { return new Font(HeadingFamily, size * Scale, FontStyle.Bold); }
+    public static Font Body(float size)    { return new Font("Segoe UI", size * Scale, FontStyle.Regular); }
+    public static Font BodyBold(float size) { return new Font("Segoe UI", size * Scale, FontStyle.Bold); }
     /// <summary>
     /// Uses Georgia whenever the heading resolved to Cinzel or Georgia, and Segoe UI only when
     /// neither was found.
     /// </summary>
-    public static Font Soft(float size)    { return new Font(HeadingFamily == "Segoe UI" ? "Segoe UI" : "Georgia", size * S, FontStyle.Italic); }
+    public static Font Soft(float size)    { return new Font(HeadingFamily == "Segoe UI" ? "Segoe UI" : "Georgia", size * Scale, FontStyle.Italic); }
 
     public static Button BigButton(string text, EventHandler click, bool primary)
     {
